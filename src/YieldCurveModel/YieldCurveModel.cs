@@ -111,12 +111,12 @@ namespace YieldCurveModel {
                         break;
                     case 2: {
                             string idBond = Convert.ToString(words[4]);
-                            DateTime currentTime = Convert.ToDateTime(words[6]);
+                            DateTime date = Convert.ToDateTime(words[6]);
                             double value = Convert.ToDouble(words[7]);
                             Bond b;
                             m_bonds.TryGetValue(idBond, out b);
-                            m_XDates.Add(getTimeDiffInYears(currentTime));
-                            b.addX(getTimeDiffInYears(currentTime), value);
+                            m_XDates.Add(getTimeDiffInYears(date));
+                            b.addX(getTimeDiffInYears(date), value);
                         }
                         break;
                     default:
@@ -129,29 +129,29 @@ namespace YieldCurveModel {
                 char[] d = { ',' };
                 sr = new StreamReader(paramFileName);
                 if (spotCalc is NelsonSiegelSpotCalc) {
-                    string tausGuessLine = sr.ReadLine();
-                    string[] tausGuessWords = tausGuessLine.Split(d);
+                    string paramLine = sr.ReadLine();
+                    string[] paramWords = paramLine.Split(d);
                     int numTaus = 2;
                     int numBetas = 4;
-                    if (Math.Abs(Convert.ToDouble(tausGuessWords[0])) < 1e-13) {
+                    if (Math.Abs(Convert.ToDouble(paramWords[0])) < 1e-13) {
                         numTaus = 1;
                         numBetas = 3;
                     }
                     m_tausGuess = new double[numTaus];
                     for (int i = 0; i < m_tausGuess.Length; i++) {
-                        m_tausGuess[i] = Convert.ToDouble(tausGuessWords[i]);
+                        m_tausGuess[i] = Convert.ToDouble(paramWords[i]);
                     }
-                    tausGuessLine = sr.ReadLine();
-                    tausGuessWords = tausGuessLine.Split(d);
+                    paramLine = sr.ReadLine();
+                    paramWords = paramLine.Split(d);
                     m_maxTaus = new double[m_tausGuess.Length];
                     for (int i = 0; i < m_maxTaus.Length; i++) {
-                        m_maxTaus[i] = Convert.ToDouble(tausGuessWords[i]);
+                        m_maxTaus[i] = Convert.ToDouble(paramWords[i]);
                     }
-                    tausGuessLine = sr.ReadLine();
-                    tausGuessWords = tausGuessLine.Split(d);
+                    paramLine = sr.ReadLine();
+                    paramWords = paramLine.Split(d);
                     m_betasGuess = new double[numBetas];
                     for (int i = 0; i < m_betasGuess.Length; i++) {
-                        m_betasGuess[i] = Convert.ToDouble(tausGuessWords[i]);
+                        m_betasGuess[i] = Convert.ToDouble(paramWords[i]);
                     }
                     m_continuous = Convert.ToInt32(sr.ReadLine()) == 0;
                     m_tolerance = Convert.ToDouble(sr.ReadLine());
@@ -335,14 +335,14 @@ namespace YieldCurveModel {
 
         public static void calcFRA(string dataFileName, string paramFileName, out double[] Y) {
             FRASpotCalc fraSpotCalc = new FRASpotCalc();
-            YieldCurveModelCalculator gh = new YieldCurveModelCalculator(dataFileName, paramFileName, fraSpotCalc);
-            gh.m_fraX = gh.diluteXParams(gh.m_fraX, ref gh.m_fraGuess);
-            foreach (KeyValuePair<string, Bond> kp in gh.m_bonds) {
-                kp.Value.m_continuous = gh.m_continuous;
+            YieldCurveModelCalculator calculator = new YieldCurveModelCalculator(dataFileName, paramFileName, fraSpotCalc);
+            calculator.m_fraX = calculator.diluteXParams(calculator.m_fraX, ref calculator.m_fraGuess);
+            foreach (KeyValuePair<string, Bond> kp in calculator.m_bonds) {
+                kp.Value.m_continuous = calculator.m_continuous;
             }
-            fraSpotCalc.init(gh.m_fraX, gh.m_fraGuess);
+            fraSpotCalc.init(calculator.m_fraX, calculator.m_fraGuess);
             double utilityValue;
-            double[] finalCoeffs = gh.calc(gh.m_fraGuess, null, out utilityValue);
+            double[] finalCoeffs = calculator.calc(calculator.m_fraGuess, null, out utilityValue);
             fraSpotCalc.setParams(finalCoeffs);
             Y = new double[fraSpotCalc.m_Y.Length];
             for (int i = 0; i < Y.Length; i++) {
@@ -351,8 +351,8 @@ namespace YieldCurveModel {
         }
         public static void calcNelsonSiegel(string dataFileName, string paramFileName, out double[] betas, out double[] taus, out double utilityValue, out double readingTime, out double calcTime) {
             NelsonSiegelSpotCalc nelsonSpotCalc = new NelsonSiegelSpotCalc();
-            YieldCurveModelCalculator gh = new YieldCurveModelCalculator(dataFileName, paramFileName, nelsonSpotCalc);
-            bool svenson = gh.m_tausGuess.Length == 2;
+            YieldCurveModelCalculator calculator = new YieldCurveModelCalculator(dataFileName, paramFileName, nelsonSpotCalc);
+            bool svenson = calculator.m_tausGuess.Length == 2;
             betas = new double[3];
             taus = new double[1];
             if (svenson) {
@@ -368,22 +368,22 @@ namespace YieldCurveModel {
             }
             for (int i = 0; i < taus.Length; i++) {
                 bounds[c, 0] = 0;
-                bounds[c, 1] = gh.m_maxTaus[i];
+                bounds[c, 1] = calculator.m_maxTaus[i];
                 c++;
             }
-            foreach (KeyValuePair<string, Bond> kp in gh.m_bonds) {
-                kp.Value.m_continuous = gh.m_continuous;
+            foreach (KeyValuePair<string, Bond> kp in calculator.m_bonds) {
+                kp.Value.m_continuous = calculator.m_continuous;
             }
             nelsonSpotCalc.init(betas, taus, svenson);
             double[] firstGuess = new double[betas.Length + taus.Length];
             int count = 0;
-            for (int i = 0; i < gh.m_betasGuess.Length; i++) {
-                firstGuess[count++] = gh.m_betasGuess[i];
+            for (int i = 0; i < calculator.m_betasGuess.Length; i++) {
+                firstGuess[count++] = calculator.m_betasGuess[i];
             }
-            for (int i = 0; i < gh.m_tausGuess.Length; i++) {
-                firstGuess[count++] = gh.m_tausGuess[i];
+            for (int i = 0; i < calculator.m_tausGuess.Length; i++) {
+                firstGuess[count++] = calculator.m_tausGuess[i];
             }
-            double[] finalCoeffs = gh.calc(firstGuess, bounds, out utilityValue);
+            double[] finalCoeffs = calculator.calc(firstGuess, bounds, out utilityValue);
             nelsonSpotCalc.setParams(finalCoeffs);
             for (int i = 0; i < betas.Length; i++) {
                 betas[i] = nelsonSpotCalc.m_betas[i];
@@ -391,20 +391,20 @@ namespace YieldCurveModel {
             for (int i = 0; i < taus.Length; i++) {
                 taus[i] = nelsonSpotCalc.m_taus[i];
             }
-            readingTime = gh.m_readingTime;
-            calcTime = gh.m_calcTime;
+            readingTime = calculator.m_readingTime;
+            calcTime = calculator.m_calcTime;
         }
 
         double[] diluteXParams(double[] XParams, ref double[] guess) {
             int XParamsCounter = 0;
             List<double> newXParams = new List<double>();
-            List<double> KsYParams = new List<double>();
+            List<double> newYParams = new List<double>();
 
             bool added = false;
             while (XParams[XParamsCounter] < m_XDates[0]){
                 if (!added) {
                     newXParams.Add(XParams[XParamsCounter]);
-                    KsYParams.Add(guess[XParamsCounter]);
+                    newYParams.Add(guess[XParamsCounter]);
                     added = true;
                 }
                 XParamsCounter++;
@@ -420,16 +420,16 @@ namespace YieldCurveModel {
                     counter++;
                     if (counter < 2) {
                         newXParams.Add(XParams[XParamsCounter]);
-                        KsYParams.Add(guess[XParamsCounter]);
+                        newYParams.Add(guess[XParamsCounter]);
                     }
                     XParamsCounter++;
                 }
             }
             if (XParamsCounter < XParams.Length) {
                 newXParams.Add(XParams[XParamsCounter]);
-                KsYParams.Add(guess[XParamsCounter]);
+                newYParams.Add(guess[XParamsCounter]);
             }
-            guess = KsYParams.ToArray();
+            guess = newYParams.ToArray();
             return newXParams.ToArray();
         }
     }   
