@@ -29,9 +29,8 @@ namespace YieldCurveModel {
         public double getTheoreticalPrice(DateTime today, SpotRateCalculator spotCalc) {
             double sum = 0;
             foreach (KeyValuePair<double, double> kp in m_cashFlow) {
-                double date = kp.Key;
+                double timeDiff = kp.Key;
                 double value = kp.Value;
-                double timeDiff = date;
                 if (timeDiff >= 0) {
                     double spotRate = spotCalc.getSpot(timeDiff);
                     //discount

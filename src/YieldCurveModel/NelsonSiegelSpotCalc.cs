@@ -38,8 +38,7 @@ namespace YieldCurveModel {
             }
         }
         public double getSpot(double timeDiffInYears) {
-            double retVal = s(timeDiffInYears);
-            return retVal;
+            return s(timeDiffInYears);
         }
         public double s(double m) {
             double retVal = m_betas[0];

@@ -91,10 +91,8 @@ namespace YieldCurveModel {
             //skip first
             sr.ReadLine();
             char[] c = {',', '"'};
-            int count = 0;
             m_XDates = new List<double>();
             while (sr.Peek() != -1) {
-                count++;
                 string line = sr.ReadLine();
                 string[] words = line.Split(c);
                 int type = Convert.ToInt32(words[1]);
@@ -185,8 +183,7 @@ namespace YieldCurveModel {
 
         public static YieldCurveModelCalculator initNelsonSiegel(DateTime currentTime, object[][] bondCashFlow) {
             NelsonSiegelSpotCalc spotCalc = new NelsonSiegelSpotCalc();
-            YieldCurveModelCalculator o = new YieldCurveModelCalculator(currentTime, bondCashFlow, spotCalc);
-            return o;
+            return new YieldCurveModelCalculator(currentTime, bondCashFlow, spotCalc);
         }
 
         public void calcYieldCurve(double tolerance, double accuracy, double[] tauGuess, double[] betaGuess, double[] maxTaus, bool continuous, 
@@ -237,8 +234,7 @@ namespace YieldCurveModel {
         }
 
         public double getTimeDiffInYears(DateTime date) {
-            double days = (date - m_currentTime).TotalDays / 365;
-            return days;
+            return (date - m_currentTime).TotalDays / 365;
         }
 
         public double[] calc(double[] firstGuess, double[,] bounds, out double utilityValue) {
@@ -260,14 +256,12 @@ namespace YieldCurveModel {
             double[] answer = null;
             if (bounds != null) {
                 OptBoundVariable[] optBounds = new OptBoundVariable[x.Length];
-                int betaBounds = 0;
 
                 for (int i = 0; i < optBounds.Length; i++) {
                     if (i < optBounds.Length - 2) {
                         optBounds[i] = new OptBoundVariable(x[i], bounds[i, 0], bounds[i, 1]);
                     } else {
                         optBounds[i] = new OptBoundVariable(x[i], bounds[i, 0], bounds[i, 1]);
-                        betaBounds++;
                     }
                 }
                answer = lbfgs.ComputeMin(utility, utilityGrad, optBounds);
@@ -285,7 +279,7 @@ namespace YieldCurveModel {
             m_spotCalc.setParams(parameters);
             double sq = 0;
             foreach (KeyValuePair<string, Bond> kp in m_bonds) {
-                Bond b = (Bond)kp.Value;
+                Bond b = kp.Value;
                 double diff = b.m_realPrice - b.getTheoreticalPrice(m_currentTime, m_spotCalc);
                 sq += Math.Pow(diff, 2) * b.m_weight;
             }
@@ -315,20 +309,17 @@ namespace YieldCurveModel {
             } else if (m_spotCalc is FRASpotCalc) {
                 ret = getSquareError(parameters);
             }
-            double val = ret + m_modelPenaltyCoeff * m_spotCalc.getModelPenalty(parameters);
-            return val;
+            return ret + m_modelPenaltyCoeff * m_spotCalc.getModelPenalty(parameters);
         }
 
         private double[] getUtilityGrad(double[] Y) {
             m_gradCounter++;
             double[] gradient = new double[Y.Length];
             double baseValue = getUtility(Y);
-            double sum = 0;
             for (int j = 0; j < Y.Length; j++) {
                 Y[j] += LIMIT_SIZE;
                 gradient[j] = (getUtility(Y) - baseValue) / LIMIT_SIZE;
                 Y[j] -= LIMIT_SIZE;
-                sum += Math.Pow(gradient[j], 2);
             }
             return gradient;
         }
